@@ -73,7 +73,7 @@ namespace DBUpgrader.Internal
         /// </summary>
         public virtual void InstallDB()
         {
-            exec(getToolPath(InstallPath, "initdb"), "", string.Format("-D {0} -U {1} -E UTF8 --locale=C -A trust",
+            exec(getToolPath("initdb"), "", string.Format("-D {0} -U {1} -E UTF8 --locale=C -A trust",
                 ConfigurationUtil.QuoteStr(DBDataPath), ConfigurationUtil.QuoteStr(UserName)), null);
             File.WriteAllText(Path.Combine(DBDataPath, "postgresql.conf"), string.Format(Properties.Resources.postgresql, Port));
         }
@@ -106,14 +106,14 @@ namespace DBUpgrader.Internal
         {
             string arguments = string.Format("{0}-b {1} -B {2} -d {3} -D {4} -p {5} -P {6} -U {7}",
                 option,
-                ConfigurationUtil.QuoteStr(Path.Combine(VVAULT7InstallPath, "pgsql", "bin")),
-                ConfigurationUtil.QuoteStr(Path.Combine(InstallPath, "pgsql", "bin")),
+                ConfigurationUtil.QuoteStr(getBinPath(VVAULT7InstallPath)),
+                ConfigurationUtil.QuoteStr(getBinPath(InstallPath)),
                 ConfigurationUtil.QuoteStr(VVAULT7DBDataPath),
                 ConfigurationUtil.QuoteStr(DBDataPath),
                 OldPort,
                 Port,
                 ConfigurationUtil.QuoteStr(UserName));
-            exec(getToolPath(InstallPath, "pg_upgrade"), LogFolderPath, arguments, UserPass);
+            exec(getToolPath("pg_upgrade"), LogFolderPath, arguments, UserPass);
         }
 
         protected void grantFullControl(string path)
@@ -121,9 +121,17 @@ namespace DBUpgrader.Internal
             exec("icacls", "", string.Format("{0} /grant {1} /T", ConfigurationUtil.QuoteStr(path), ConfigurationUtil.QuoteStr(ExecUserName + ":(OI)(CI)F")), null);
         }
 
-        protected string getToolPath(string installPath, string toolName)
+        /// <summary>
+        /// DBアップグレーダーのPostgreSQLのツールのパス
+        /// </summary>
+        protected string getToolPath(string toolName)
         {
-            return Path.Combine(installPath, "pgsql", "bin", toolName);
+            return Path.Combine(getBinPath(InstallPath), toolName);
+        }
+
+        private string getBinPath(string installPath)
+        {
+            return Path.Combine(installPath, "pgsql", "bin");
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace DBUpgrader.Internal
         {
             try
             {
-                exec(getToolPath(InstallPath, "pg_ctl"), "", "status -D " + ConfigurationUtil.QuoteStr(DBDataPath), null);
+                exec(getToolPath("pg_ctl"), "", "status -D " + ConfigurationUtil.QuoteStr(DBDataPath), null);
                 return true;
             }
             catch (Win32Exception)
@@ -40,13 +40,13 @@ namespace DBUpgrader.Internal
 
         public void StartPostgreSQLServer()
         {
-            exec(getToolPath(InstallPath, "pg_ctl"), "", string.Format("start -w -D {0} -l {1}",
+            exec(getToolPath("pg_ctl"), "", string.Format("start -w -D {0} -l {1}",
                 ConfigurationUtil.QuoteStr(DBDataPath), ConfigurationUtil.QuoteStr(Path.Combine(DBDataPath, "postgresql.log"))), null);
         }
 
         public void StopPostgreSQLServer()
         {
-            exec(getToolPath(InstallPath, "pg_ctl"), "", "stop -w -m fast -D " + ConfigurationUtil.QuoteStr(DBDataPath), null);
+            exec(getToolPath("pg_ctl"), "", "stop -w -m fast -D " + ConfigurationUtil.QuoteStr(DBDataPath), null);
         }
 
         /// <summary>
@@ -54,7 +54,7 @@ namespace DBUpgrader.Internal
         /// </summary>
         public void ExecAnalyzeNewCluster()
         {
-            exec(getToolPath(InstallPath, "vacuumdb"), "", string.Format("--all --analyze-in-stages -p {0} -U {1}", Port, ConfigurationUtil.QuoteStr(UserName)), null);
+            exec(getToolPath("vacuumdb"), "", string.Format("--all --analyze-in-stages -p {0} -U {1}", Port, ConfigurationUtil.QuoteStr(UserName)), null);
         }
 
         public void ExecSQL(string[] queries)
@@ -85,7 +85,7 @@ namespace DBUpgrader.Internal
         private SQLExector createSQLExector(string[] queries)
         {
             SQLExector sqlExector = new SQLExector();
-            sqlExector.ExecutorPath = getToolPath(InstallPath, "psql");
+            sqlExector.ExecutorPath = getToolPath("psql");
             sqlExector.UserName = UserName;
             sqlExector.Password = UserPass;
             sqlExector.Host = ServerName;
