@@ -63,6 +63,10 @@ namespace DBUpgrader.Internal
         public void exec(string arguments)
         {
             start(arguments);
+            if (!IsConsoleRead)
+            {
+                process.StandardOutput.ReadToEnd();
+            }
             process.WaitForExit();
             if (process.ExitCode != 0)
             {

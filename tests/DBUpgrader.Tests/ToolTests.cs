@@ -1,9 +1,11 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using DBUpgrader.Internal;
 using Xunit;
 
@@ -44,6 +46,10 @@ namespace DBUpgrader.Tests
 
             Assert.Equal(3, e.NativeErrorCode);
             Assert.Equal(new[] { "E:err", "O:out" }, lines.ToArray().OrderBy(line => line));
+
+            // Without IsConsoleRead nothing hands the output on: more of it than a pipe holds must not stop the program
+            var quiet = new ApplicationLauncher("/bin/sh", "");
+            Assert.True(Task.Run(() => quiet.exec("-c \"head -c 1000000 /dev/zero\"")).Wait(TimeSpan.FromSeconds(30)));
         }
 
         [Fact]
