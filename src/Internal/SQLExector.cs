@@ -254,6 +254,11 @@ namespace DBUpgrader.Internal
                 command.Append(" -c ").Append(ConfigurationUtil.QuoteStr(Queries[0]));
 
                 launchApp.setEncoding(Encoding.UTF8);
+                //DB接続パスワードは環境変数で行う
+                if (Password != null)
+                {
+                    launchApp.setEnvironment("PGPASSWORD", Password);
+                }
                 launchApp.IsConsoleRead = false;
 
                 // プロセスの実行

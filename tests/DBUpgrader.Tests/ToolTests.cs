@@ -24,6 +24,9 @@ namespace DBUpgrader.Tests
             dataUpgrader.DBName = Constants.Instance1DBName;
             dataUpgrader.UserName = "VVAULTUser";
             dataUpgrader.UserPass = "vvault7pass";
+            // ExecuteQuery connects with UserPass too, not with this process's PGPASSWORD
+            Environment.SetEnvironmentVariable("PGPASSWORD", "stale");
+            Assert.Equal("300", dataUpgrader.execQuery("SELECT count(*) FROM fs_content"));
 
             var rejected = Assert.Throws<FailDBControleException>(() => dataUpgrader.ExecSQL(new[] { "SELECT * FROM no_such_table" }));
             Assert.Contains("no_such_table", rejected.Message);
