@@ -821,7 +821,7 @@ namespace DBUpgrader
                 System.Xml.XmlNode conStrNode = xmlDoc.SelectSingleNode("/DriveServiceSettings/connectionStrings");
                 foreach (var conStrItem in conStrNode.InnerText.Split(';'))
                 {
-                    string[] kvpair = conStrItem.Split('=');
+                    string[] kvpair = conStrItem.Split('=', 2);
                     switch (kvpair[0].Trim().ToLower())
                     {
                         case "port":
@@ -871,7 +871,7 @@ namespace DBUpgrader
                 System.Xml.XmlNode conStrNode = xmlDoc.SelectSingleNode("/BackUpServiceSettings/connectionStrings");
                 foreach (var conStrItem in conStrNode.InnerText.Split(';'))
                 {
-                    string[] kvpair = conStrItem.Split('=');
+                    string[] kvpair = conStrItem.Split('=', 2);
                     switch (kvpair[0].Trim().ToLower())
                     {
                         case "port":
@@ -923,7 +923,7 @@ namespace DBUpgrader
                 System.Xml.XmlNode conStrNode = xmlDoc.SelectSingleNode("/DriveServiceSettings/connectionStrings");
                 foreach (var conStrItem in conStrNode.InnerText.Split(';'))
                 {
-                    string[] kvpair = conStrItem.Split('=');
+                    string[] kvpair = conStrItem.Split('=', 2);
                     switch (kvpair[0].Trim().ToLower())
                     {
                         case "port":
@@ -974,7 +974,7 @@ namespace DBUpgrader
                 System.Xml.XmlNode conStrNode = xmlDoc.SelectSingleNode("/BackUpServiceSettings/connectionStrings");
                 foreach (var conStrItem in conStrNode.InnerText.Split(';'))
                 {
-                    string[] kvpair = conStrItem.Split('=');
+                    string[] kvpair = conStrItem.Split('=', 2);
                     switch (kvpair[0].Trim().ToLower())
                     {
                         case "port":

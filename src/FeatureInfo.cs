@@ -38,7 +38,7 @@ namespace DBUpgrader
             System.Xml.XmlNode conStrNode = xmlDoc.SelectSingleNode("/" + rootElement + "/connectionStrings");
             foreach (var conStrItem in conStrNode.InnerText.Split(';'))
             {
-                string[] kvpair = conStrItem.Split('=');
+                string[] kvpair = conStrItem.Split('=', 2);
                 switch (kvpair[0].Trim().ToLower())
                 {
                     case "port":

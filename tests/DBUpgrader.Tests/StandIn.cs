@@ -42,6 +42,17 @@ namespace DBUpgrader.Tests
             File.WriteAllLines(path, lines);
         }
 
+        /// <summary>Changes the DB account's password in each cluster, each *Service.config and the Windows account.</summary>
+        public void SetPassword(string account, string password)
+        {
+            foreach (string config in Directory.GetFiles(Path.Combine(Folder, "VVAULT7"), "*Service.config"))
+            {
+                Psql(OldPort(Path.GetFileName(config)), account, "vvault7pass", "postgres", $"ALTER ROLE \"{account}\" PASSWORD '{password}'");
+                File.WriteAllText(config, File.ReadAllText(config).Replace("Password=vvault7pass", "Password=" + password));
+            }
+            Set("Win32_UserAccount", account, "Password", password);
+        }
+
         public string Get(string className, string name, string key)
         {
             return File.ReadAllLines(Path.Combine(Folder, "standin", className, name))

@@ -54,6 +54,7 @@ namespace DBUpgrader.Tests
         public void Upgrader_MovesEachInstanceToVVAULT9()
         {
             using var standIn = new StandIn(2);
+            standIn.SetPassword("VVAULTUser", "vv=7pass");
             long logLength = File.Exists(Constants.LogFilePath) ? new FileInfo(Constants.LogFilePath).Length : 0;
 
             upgrade(new Upgrader(), standIn, 2);
@@ -66,7 +67,7 @@ namespace DBUpgrader.Tests
             Assert.Equal("2", query("SELECT count(*) FROM pg_proc WHERE proname IN ('arc_path_resolve', 'get_arc_ver_content') AND prosrc LIKE '%update_date%'"));
             Assert.Equal("2", query("SELECT count(*) FROM pg_indexes WHERE indexname IN ('fs_content_root_id_idx', 'fs_content_parent_id_idx')"));
             Assert.Equal("VVAULTUser|md5", query("SELECT rolname, left(rolpassword, 3) FROM pg_authid WHERE rolcanlogin"));
-            Assert.Throws<InvalidOperationException>(() => standIn.Psql(port, Constants.UserName, "vvault7pass", Constants.Instance1DBName, "SELECT 1"));
+            Assert.Throws<InvalidOperationException>(() => standIn.Psql(port, Constants.UserName, "vv=7pass", Constants.Instance1DBName, "SELECT 1"));
 
             for (int i = 0; i < 2; i++)
             {

@@ -78,6 +78,7 @@ namespace DBUpgrader.Tests
         public void LoginVVAULTUser_PassesForTheDBAccountAndItsPassword()
         {
             using var standIn = new StandIn(1, "vvault7user");
+            standIn.SetPassword("vvault7user", "vv=7pass");
 
             initialize().LoginVVAULTUser();
         }
