@@ -63,11 +63,14 @@ namespace DBUpgrader.Internal
         public void exec(string arguments)
         {
             start(arguments);
-            if (!IsConsoleRead)
+            if (IsConsoleRead)
             {
-                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
             }
-            process.WaitForExit();
+            else
+            {
+                waitToEnd();
+            }
             if (process.ExitCode != 0)
             {
                 throw new Win32Exception(process.ExitCode, string.Format("{0}が終了コード{1}で終了しました。", exePath, process.ExitCode));
