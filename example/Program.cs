@@ -14,7 +14,7 @@ class Program
         AbstUpgrader upgrader = args.Length > 2 && args[2] == "--exec-user" ? new UpgraderByExecUser() : new Upgrader();
         int[] dbServiceStatus = null;
         int[] serviceStatus = null;
-        int webServiceStatus = -1;
+        int webServiceStatus = (int)ServiceStatus.Disabled;
         try
         {
             Validation validation = new Validation();

@@ -1508,7 +1508,7 @@ namespace DBUpgrader
                     throw new ArgumentException("インスタンス番号が不正です。");
             }
 
-            string sqlUserDrop = $@"DROP ROLE " + ConfigurationUtil.QuoteStr("vvaultadmin") + "";
+            string sqlUserDrop = $@"DROP ROLE " + ConfigurationUtil.QuoteStr(Constants.SUPER_USER) + "";
             dataUpgrader.ExecSQL(new string[] { sqlUserDrop });
         }
 
@@ -1823,11 +1823,11 @@ namespace DBUpgrader
         {
             switch (status)
             {
-                case -1:
+                case (int)ServiceStatus.Disabled:
                     return ServiceStatus.Disabled;
-                case 0:
+                case (int)ServiceStatus.Stopped:
                     return ServiceStatus.Stopped;
-                case 1:
+                case (int)ServiceStatus.Running:
                     return ServiceStatus.Running;
                 default:
                     throw new ArgumentException("ステータスが不正です。");

@@ -33,7 +33,7 @@ namespace DBUpgrader
                 user
                 ));
 
-            if (info.DBServiceValidity[1] == 2)
+            if (info.DBServiceValidity[1] == (int)OperationStatus.Available)
             {
                 features.Add(new FeatureInfo(
                 info.InstallPath,
@@ -46,7 +46,7 @@ namespace DBUpgrader
                 null
                 ));
             }
-            if (info.DBServiceValidity[2] == 2)
+            if (info.DBServiceValidity[2] == (int)OperationStatus.Available)
             {
                 features.Add(new FeatureInfo(
                 info.InstallPath,
@@ -59,7 +59,7 @@ namespace DBUpgrader
                 null
                 ));
             }
-            if (info.DBServiceValidity[3] == 2)
+            if (info.DBServiceValidity[3] == (int)OperationStatus.Available)
             {
                 features.Add(new FeatureInfo(
                 info.InstallPath,
@@ -126,10 +126,10 @@ namespace DBUpgrader
             int[] serviceValidity = info.DBServiceValidity;
             for (int i = 0; i < serviceValidity.Length; i++)
             {
-                Operation op = (Operation)Enum.ToObject(typeof(Operation), i + 1);
+                Operation op = (Operation)(i + 1);
                 try
                 {
-                    if (serviceValidity[i] == 2)
+                    if (serviceValidity[i] == (int)OperationStatus.Available)
                     {
                         var feature = features.Find(x => x.Operation == op);
                         var dataUpgrader = new Internal.DataUpgrader();
@@ -176,10 +176,10 @@ namespace DBUpgrader
             int[] serviceValidity = info.DBServiceValidity;
             for (int i = 0; i < serviceValidity.Length; i++)
             {
-                Operation op = (Operation)Enum.ToObject(typeof(Operation), i + 1);
+                Operation op = (Operation)(i + 1);
                 try
                 {
-                    if (serviceValidity[i] == 2)
+                    if (serviceValidity[i] == (int)OperationStatus.Available)
                     {
                         var feature = features.Find(x => x.Operation == op);
                         long dsz = ConfigurationUtil.GetDirectorySize(new System.IO.DirectoryInfo(feature.DataPath));
@@ -257,10 +257,10 @@ namespace DBUpgrader
             int[] serviceValidity = info.DBServiceValidity;
             try
             {
-                serviceStatus[0] = serviceValidity[0] == 2 ? (int)ConfigurationUtil.GetServiceStatus(Constants.SERVICE_ID_INSTANCE1_DB) : -1;
-                serviceStatus[1] = serviceValidity[1] == 2 ? (int)ConfigurationUtil.GetServiceStatus(Constants.SERVICE_ID_INSTANCE1_BACKUP_DB) : -1;
-                serviceStatus[2] = serviceValidity[2] == 2 ? (int)ConfigurationUtil.GetServiceStatus(Constants.SERVICE_ID_INSTANCE2_DB) : -1;
-                serviceStatus[3] = serviceValidity[3] == 2 ? (int)ConfigurationUtil.GetServiceStatus(Constants.SERVICE_ID_INSTANCE2_BACKUP_DB) : -1;
+                serviceStatus[0] = serviceValidity[0] == (int)OperationStatus.Available ? (int)ConfigurationUtil.GetServiceStatus(Constants.SERVICE_ID_INSTANCE1_DB) : (int)ServiceStatus.Disabled;
+                serviceStatus[1] = serviceValidity[1] == (int)OperationStatus.Available ? (int)ConfigurationUtil.GetServiceStatus(Constants.SERVICE_ID_INSTANCE1_BACKUP_DB) : (int)ServiceStatus.Disabled;
+                serviceStatus[2] = serviceValidity[2] == (int)OperationStatus.Available ? (int)ConfigurationUtil.GetServiceStatus(Constants.SERVICE_ID_INSTANCE2_DB) : (int)ServiceStatus.Disabled;
+                serviceStatus[3] = serviceValidity[3] == (int)OperationStatus.Available ? (int)ConfigurationUtil.GetServiceStatus(Constants.SERVICE_ID_INSTANCE2_BACKUP_DB) : (int)ServiceStatus.Disabled;
             }
             catch (ArgumentException e)
             {
@@ -282,10 +282,10 @@ namespace DBUpgrader
             int[] serviceValidity = info.DBServiceValidity;
             try
             {
-                serviceStatus[0] = serviceValidity[0] == 2 ? (int)ConfigurationUtil.GetServiceStatus(Constants.SERVICE_ID_INSTANCE1_MAIN) : -1;
-                serviceStatus[1] = serviceValidity[1] == 2 ? (int)ConfigurationUtil.GetServiceStatus(Constants.SERVICE_ID_INSTANCE1_BACKUP_MAIN) : -1;
-                serviceStatus[2] = serviceValidity[2] == 2 ? (int)ConfigurationUtil.GetServiceStatus(Constants.SERVICE_ID_INSTANCE2_MAIN) : -1;
-                serviceStatus[3] = serviceValidity[3] == 2 ? (int)ConfigurationUtil.GetServiceStatus(Constants.SERVICE_ID_INSTANCE2_BACKUP_MAIN) : -1;
+                serviceStatus[0] = serviceValidity[0] == (int)OperationStatus.Available ? (int)ConfigurationUtil.GetServiceStatus(Constants.SERVICE_ID_INSTANCE1_MAIN) : (int)ServiceStatus.Disabled;
+                serviceStatus[1] = serviceValidity[1] == (int)OperationStatus.Available ? (int)ConfigurationUtil.GetServiceStatus(Constants.SERVICE_ID_INSTANCE1_BACKUP_MAIN) : (int)ServiceStatus.Disabled;
+                serviceStatus[2] = serviceValidity[2] == (int)OperationStatus.Available ? (int)ConfigurationUtil.GetServiceStatus(Constants.SERVICE_ID_INSTANCE2_MAIN) : (int)ServiceStatus.Disabled;
+                serviceStatus[3] = serviceValidity[3] == (int)OperationStatus.Available ? (int)ConfigurationUtil.GetServiceStatus(Constants.SERVICE_ID_INSTANCE2_BACKUP_MAIN) : (int)ServiceStatus.Disabled;
             }
             catch (ArgumentException e)
             {
@@ -307,7 +307,7 @@ namespace DBUpgrader
             {
                 if (ConfigurationUtil.IsDisabledService(Constants.SERVICE_ID_WEB_CONSOLE))
                 {
-                    return -1;
+                    return (int)ServiceStatus.Disabled;
                 }
                 return (int)ConfigurationUtil.GetServiceStatus(Constants.SERVICE_ID_WEB_CONSOLE);
             }
