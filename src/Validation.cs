@@ -157,7 +157,6 @@ namespace DBUpgrader
                 catch (ServiceNotStartedException e)
                 {
                     logger.Error(e.Message, e);
-                    String message = String.Format(e.Message, op);
                     throw new MessageException("0007", e.Message);
                 }
                 catch (Exception e)
@@ -209,7 +208,7 @@ namespace DBUpgrader
             catch (Exception e)
             {
                 logger.Error(e.Message, e);
-                string message = string.Format("VVAULTのインストールパス取得の際、エラーになりました。");
+                string message = "VVAULTのインストールパス取得の際、エラーになりました。";
                 throw new MessageException("0006", message);
             }
         }
@@ -223,15 +222,15 @@ namespace DBUpgrader
                     logined = ConfigurationUtil.LoginCheck(user.UserName, user.UserPass);
                     if (!logined)
                     {
-                        var message7 = string.Format("{0}でログインする際、エラーになりました。詳細はマニュアルを参照してください。", user.UserName);
-                        logger.Error(message7);
-                        throw new CanNotLoginException(message7);
+                        var message = string.Format("{0}でログインする際、エラーになりました。詳細はマニュアルを参照してください。", user.UserName);
+                        logger.Error(message);
+                        throw new CanNotLoginException(message);
                     }
                 }
                 else
                 {
-                    string message6 = string.Format("{0}が存在しません。詳細はマニュアルを参照してください。", user.UserName);
-                    throw new UserNotFoundException(message6);
+                    string message = string.Format("{0}が存在しません。詳細はマニュアルを参照してください。", user.UserName);
+                    throw new UserNotFoundException(message);
                 }
             }
             catch (CanNotLoginException e)
@@ -246,9 +245,9 @@ namespace DBUpgrader
             }
             catch (Exception e)
             {
-                var message8 = string.Format("{0}でログインする際、エラーになりました。詳細はマニュアルを参照してください。", user.UserName);
+                var message = string.Format("{0}でログインする際、エラーになりました。詳細はマニュアルを参照してください。", user.UserName);
                 logger.Error(e.Message, e);
-                throw new MessageException("0009", message8);
+                throw new MessageException("0009", message);
             }
         }
         public int[] GetAllDBServiceStatus()
