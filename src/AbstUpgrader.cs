@@ -412,8 +412,7 @@ namespace DBUpgrader
         {
             try
             {
-                int[] freePorts = ConfigurationUtil.GetFreePorts(Constants.ServerName, from, to, n, ref definedPortList);
-                return freePorts;
+                return ConfigurationUtil.GetFreePorts(Constants.ServerName, from, to, n, ref definedPortList);
             }
             catch (Exception ex)
             {
@@ -1269,7 +1268,7 @@ namespace DBUpgrader
         /// <returns></returns>
         private bool isVVAULTUser()
         {
-            return vvault7UserName.Equals(Constants.UserName) ? true : false;
+            return vvault7UserName.Equals(Constants.UserName);
         }
 
         private void updateDBSetting(Operation op)
@@ -1508,7 +1507,7 @@ namespace DBUpgrader
                     throw new ArgumentException("インスタンス番号が不正です。");
             }
 
-            string sqlUserDrop = $@"DROP ROLE " + ConfigurationUtil.QuoteStr(Constants.SUPER_USER) + "";
+            string sqlUserDrop = "DROP ROLE " + ConfigurationUtil.QuoteStr(Constants.SUPER_USER);
             dataUpgrader.ExecSQL(new string[] { sqlUserDrop });
         }
 
@@ -1523,7 +1522,7 @@ namespace DBUpgrader
 
             try
             {
-                List<string> serviceNames = new List<string>();
+                List<string> errMessages = new List<string>();
 
                 foreach (Operation op in features)
                 {
@@ -1537,9 +1536,9 @@ namespace DBUpgrader
                             }
                             catch (Exception ex)
                             {
-                                string serviceName = $"{Constants.SERVICE_ID_INSTANCE1_DB}もしくは、{Constants.SERVICE_ID_INSTANCE1_MAIN}のサービス停止に失敗しました。";
-                                logger.Error(serviceName, ex);
-                                serviceNames.Add(serviceName);
+                                string errMessage = $"{Constants.SERVICE_ID_INSTANCE1_DB}もしくは、{Constants.SERVICE_ID_INSTANCE1_MAIN}のサービス停止に失敗しました。";
+                                logger.Error(errMessage, ex);
+                                errMessages.Add(errMessage);
                             }
 
                             break;
@@ -1551,9 +1550,9 @@ namespace DBUpgrader
                             }
                             catch (Exception ex)
                             {
-                                string serviceName = $"{Constants.SERVICE_ID_INSTANCE1_BACKUP_DB}もしくは、{Constants.SERVICE_ID_INSTANCE1_BACKUP_MAIN}のサービス停止に失敗しました。";
-                                logger.Error(serviceName, ex);
-                                serviceNames.Add(serviceName);
+                                string errMessage = $"{Constants.SERVICE_ID_INSTANCE1_BACKUP_DB}もしくは、{Constants.SERVICE_ID_INSTANCE1_BACKUP_MAIN}のサービス停止に失敗しました。";
+                                logger.Error(errMessage, ex);
+                                errMessages.Add(errMessage);
                             }
                             break;
                         case Operation.Instance2:
@@ -1565,9 +1564,9 @@ namespace DBUpgrader
                             }
                             catch (Exception ex)
                             {
-                                string serviceName = $"{Constants.SERVICE_ID_INSTANCE2_DB}もしくは、{Constants.SERVICE_ID_INSTANCE2_MAIN}のサービス停止に失敗しました。";
-                                logger.Error(serviceName, ex);
-                                serviceNames.Add(serviceName);
+                                string errMessage = $"{Constants.SERVICE_ID_INSTANCE2_DB}もしくは、{Constants.SERVICE_ID_INSTANCE2_MAIN}のサービス停止に失敗しました。";
+                                logger.Error(errMessage, ex);
+                                errMessages.Add(errMessage);
                             }
                             break;
                         case Operation.Instance2BackUp:
@@ -1579,9 +1578,9 @@ namespace DBUpgrader
                             }
                             catch (Exception ex)
                             {
-                                string serviceName = $"{Constants.SERVICE_ID_INSTANCE2_BACKUP_DB}もしくは、{Constants.SERVICE_ID_INSTANCE2_BACKUP_MAIN}のサービス停止に失敗しました。";
-                                logger.Error(serviceName, ex);
-                                serviceNames.Add(serviceName);
+                                string errMessage = $"{Constants.SERVICE_ID_INSTANCE2_BACKUP_DB}もしくは、{Constants.SERVICE_ID_INSTANCE2_BACKUP_MAIN}のサービス停止に失敗しました。";
+                                logger.Error(errMessage, ex);
+                                errMessages.Add(errMessage);
                             }
                             break;
                         default:
@@ -1597,19 +1596,19 @@ namespace DBUpgrader
                 }
                 catch (Exception ex)
                 {
-                    string serviceName = $"{Constants.SERVICE_ID_WEB_CONSOLE}の停止に失敗しました。";
-                    logger.Error(serviceName, ex);
-                    serviceNames.Add(serviceName);
+                    string errMessage = $"{Constants.SERVICE_ID_WEB_CONSOLE}の停止に失敗しました。";
+                    logger.Error(errMessage, ex);
+                    errMessages.Add(errMessage);
                 }
 
                 StringBuilder sb = new StringBuilder();
-                if (serviceNames.Count != 0)
+                if (errMessages.Count != 0)
                 {
-                    for (int index = 0; index < serviceNames.Count; index++)
+                    for (int index = 0; index < errMessages.Count; index++)
                     {
-                        sb.Append(serviceNames[index]);
+                        sb.Append(errMessages[index]);
                         sb.Append("\r\n");
-                        if (index == serviceNames.Count - 1)
+                        if (index == errMessages.Count - 1)
                         {
                             sb.Append("手動でサービスを停止して再実行してください。");
                         }
@@ -1643,7 +1642,6 @@ namespace DBUpgrader
         /// <param name="op"></param>
         private void disabledAndManualService(Operation op)
         {
-            List<string> errServices = new List<string>();
             // Webコンソールサービスを無効に設定する。
             ConfigurationUtil.DisableService(Constants.SERVICE_ID_WEB_CONSOLE);
             switch (op)
