@@ -94,8 +94,7 @@ namespace DBUpgrader.Internal
 
             if (0 < errs.Count)
             {
-                String[] errlist = errs.ToArray();
-                String errmsg = String.Join(", ", errlist);
+                String errmsg = String.Join(", ", errs);
                 throw new System.ArgumentException("以下のパラメータが不足しています。\n" + errmsg);
             }
         }
@@ -242,10 +241,6 @@ namespace DBUpgrader.Internal
             {
             
                 StringBuilder command = createCommandBase();
-                command.Append(" -U ").Append(UserName);
-                command.Append(" -h ").Append(Host);
-                command.Append(" -p ").Append(Port);
-                command.Append(" -d ").Append(DatabaseName);
                 if (FieldSeparator[0] != null)
                 {
                     command.Append(" -F ").Append(FieldSeparator[0]);
